@@ -11,22 +11,22 @@ namespace com.honeywell.usp.common.applicationlogger.Extensions
         /// </summary>
         public static object DbNullValue(this string value)
         {
-            return string.IsNullOrEmpty(value) ? SqlString.Null : value;
+            return string.IsNullOrEmpty(value) ? (object)SqlString.Null : value;
         }
 
         public static object DbNullValue(this int? value)
         {
-            return value == null ? SqlInt32.Null : (int)value;
+            return value == null ? (object)SqlInt32.Null : (int)value;
         }
 
         public static object DbNullValue(this DateTime? value)
         {
-            return value == null ? SqlDateTime.Null : (DateTime)value;
+            return value == null ? (object)SqlDateTime.Null : (DateTime)value;
         }
 
         public static object DbNullValue(this decimal? value)
         {
-            return value == null ? SqlDecimal.Null : (decimal)value;
+            return value == null ? (object)SqlDecimal.Null : (decimal)value;
         }
 
         /// <summary>
@@ -40,12 +40,12 @@ namespace com.honeywell.usp.common.applicationlogger.Extensions
 
         public static object DbNullValue(this bool? value)
         {
-            return value == null ? SqlBoolean.Null : (bool)value;
+            return value == null ? (object)SqlBoolean.Null : (bool)value;
         }
 
         public static object DbNullValue(this byte[] value)
         {
-            return value == null ? SqlBinary.Null : value;
+            return value == null ? (object)SqlBinary.Null : value;
         }
     }
 }
