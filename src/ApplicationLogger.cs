@@ -314,10 +314,13 @@ namespace com.honeywell.usp.common.applicationlogger
         {
             var configLogLevel = "";
             // Read on every entry, so a change to the config file takes effect without a restart.
-            // The stored name must match a LogLevel member exactly or Enum.Parse throws outside
-            // the try, and the task faults unobserved.
+            // Names are matched in any letter case; an unknown name falls back to Error.
             ConfigData.GetConfigValue("EldemexLog", "ApplicationLogLevel", ref configLogLevel, "Error");
-            var applicationLogLevel = (LogLevel)Enum.Parse(typeof(LogLevel), configLogLevel);
+            LogLevel applicationLogLevel;
+            if (!Enum.TryParse(configLogLevel, true, out applicationLogLevel))
+            {
+                applicationLogLevel = LogLevel.Error;
+            }
 
             // Filtering uses the numeric order of LogLevel, so entries whose value is below the
             // configured level are dropped.

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Data.SqlTypes;
 using System.IO;
 using System.Linq;
@@ -199,6 +200,13 @@ namespace Tests
             try
             {
                 Assert.Equal(3, await Logger.UploadLogsToServer());
+                // Disposing one client leaves another that is still open able to send.
+                using (var other = new WebApiClient(null))
+                using (var client = new WebApiClient(null))
+                {
+                    other.Dispose();
+                    await client.SendLogs(new List<ProtobufMessage.Models.LogEntry>());
+                }
             }
             finally
             {

@@ -13,10 +13,9 @@ namespace com.honeywell.usp.common.applicationlogger.Classes
   internal sealed class WebApiClient : IDisposable
   {
     /// <summary>
-    /// The client is static, so every instance shares it; constructing a new instance replaces it,
-    /// and disposing any instance disposes it for all.
+    /// Each instance has its own client, disposed with the instance.
     /// </summary>
-    private static HttpClient _client;
+    private HttpClient _client;
     private bool _disposed = false;
     
     private SystemInfo systemInfo;
