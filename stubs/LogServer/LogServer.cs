@@ -33,7 +33,8 @@ namespace LogServer
             _listener.Start();
             new Thread(() =>
             {
-                // Ends when Stop closes the listener.
+                // Ends when Stop closes the listener: Mono keeps IsListening true after Close, and
+                // GetContext then throws ObjectDisposedException.
                 while (_listener.IsListening)
                 {
                     try
@@ -45,6 +46,7 @@ namespace LogServer
                     }
                     catch (ObjectDisposedException)
                     {
+                        return;
                     }
                 }
             }) { IsBackground = true }.Start();
