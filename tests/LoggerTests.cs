@@ -201,10 +201,9 @@ namespace Tests
             {
                 Assert.Equal(3, await Logger.UploadLogsToServer());
                 // Disposing one client leaves another that is still open able to send.
-                using (var other = new WebApiClient(null))
                 using (var client = new WebApiClient(null))
                 {
-                    other.Dispose();
+                    new WebApiClient(null).Dispose();
                     await client.SendLogs(new List<ProtobufMessage.Models.LogEntry>());
                 }
             }
