@@ -151,8 +151,7 @@ namespace com.honeywell.usp.common.applicationlogger
             // logged block can appear twice.
             Logger.Info(sb.ToString());
             Task.Factory.StartNew(() =>
-                WriteLogEntryAsync(LogLevel.Info, sb.ToString(), methodName, filePath, sourceLineNumer))
-                ;
+                WriteLogEntryAsync(LogLevel.Info, sb.ToString(), methodName, filePath, sourceLineNumer));
         }
 
         public void LogDEBUGInformation(string logText,
@@ -244,12 +243,10 @@ namespace com.honeywell.usp.common.applicationlogger
             // The store write and the event log write run as two independent tasks; either may
             // finish first and one failing does not stop the other.
             Task.Factory.StartNew(() =>
-                WriteLogEntryAsync(logLevel, logText, methodName, filePath, sourceLineNumer, ex, executionTime, caller, callerLayer))
-                ;
+                WriteLogEntryAsync(logLevel, logText, methodName, filePath, sourceLineNumer, ex, executionTime, caller, callerLayer));
 
             Task.Factory.StartNew(() =>
-                WriteEventLogAsync(logLevel, logText, methodName, filePath, sourceLineNumer, ex, executionTime, caller, callerLayer))
-                ;
+                WriteEventLogAsync(logLevel, logText, methodName, filePath, sourceLineNumer, ex, executionTime, caller, callerLayer));
         }
 
         public async Task<int> UploadLogsToServer()
@@ -289,8 +286,7 @@ namespace com.honeywell.usp.common.applicationlogger
         {
             try
             {
-                var result = await DbLogger.DeleteUploadedOldLogs();
-                return result;
+                return await DbLogger.DeleteUploadedOldLogs();
             }
             catch (Exception ex)
             {
@@ -337,7 +333,7 @@ namespace com.honeywell.usp.common.applicationlogger
 
             try
             {
-                var logEntry = new LogEntry(Enum.GetName(typeof(LogLevel), (int)logLevel), logText, methodName,
+                var logEntry = new LogEntry(Enum.GetName(typeof(LogLevel), logLevel), logText, methodName,
                     filePath, sourceLineNumber, caller, callerLayer, _systemInfo, ex);
 
                 if (executionTime > 0)
@@ -349,8 +345,7 @@ namespace com.honeywell.usp.common.applicationlogger
                 // reports failure; in advanced mode the store is skipped.
                 if (!IsAdvanced)
                 {
-                    var isLogged = await DbLogger.WriteLogAsync(logEntry)
-                        ;
+                    var isLogged = await DbLogger.WriteLogAsync(logEntry);
                     if (!isLogged)
                     {
                         WriteToLogFile(logLevel, logText, ex, "RollingFileAppender");
