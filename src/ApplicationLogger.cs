@@ -358,12 +358,12 @@ namespace com.honeywell.usp.common.applicationlogger
             }
             catch (Exception senderEx)
             {
-                var stringBuilder = _systemInfo == null
+                var systemInfoText = _systemInfo == null
                     ? "SystemInfo is null"
                     : $"[EldemexLogInfo] ComputerName::{_systemInfo.ComputerName}||MacAddress::{_systemInfo.MacAddress}||FirmwareVersion::{_systemInfo.FirmwareVersion}||BuildDate::{_systemInfo.BuildDate}||SystemId::{_systemInfo.SystemId}||SystemType::{_systemInfo.SystemType}||Gateway::{_systemInfo.Gateway}||GatewayId::{_systemInfo.GatewayId}||DeployedEnvironment::{_systemInfo.DeployedEnvironment}";
-                var sbconCat =
+                var entryText =
                     $"LogLevel::{logLevel}||LogText::{logText}||FilePath::{filePath}||MethodName::{methodName}||SourceLineNumber::{sourceLineNumber}||ExecutionTime::{executionTime}||Caller::{caller}";
-                logText = stringBuilder + "||" + sbconCat;
+                logText = systemInfoText + "||" + entryText;
 
                 if (ex != null)
                 {
